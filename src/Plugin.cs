@@ -6,7 +6,7 @@ using UnityEngine;
 namespace ObdaNia
 {
     /// <summary>
-    /// The GUID below also names the Harmony instance, so UnpatchSelf in OnDestroy removes only the
+    /// The GUID below also names the Harmony instance, so UnpatchAll with its id in OnDestroy removes only the
     /// patches made under this id.
     /// </summary>
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
@@ -210,7 +210,7 @@ namespace ObdaNia
         {
             // The null check covers the case where Awake failed before the Harmony instance was
             // created.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }
