@@ -276,13 +276,10 @@ public class KeyHints : MonoBehaviour
 // health bar of the placed piece under the crosshair.
 public class Hud : MonoBehaviour
 {
-    public static Hud instance;
     public GameObject m_rootObject;
     public GameObject m_buildHud;
     public RectTransform m_buildSelection;
     public RectTransform m_pieceHealthRoot;
-
-    private void Awake() => instance = this;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()

@@ -373,7 +373,6 @@ namespace UnityEngine
     {
         public Collider collider;
         public Vector3 point;
-        public float distance;
     }
 
     public static class Physics
@@ -395,7 +394,7 @@ namespace UnityEngine
                 if (!Slab(o.x, d.x, lo.x, hi.x, ref near, ref far) || !Slab(o.y, d.y, lo.y, hi.y, ref near, ref far) ||
                     !Slab(o.z, d.z, lo.z, hi.z, ref near, ref far)) continue;
                 best = near;
-                hitInfo = new RaycastHit { collider = c, point = origin + dir * near, distance = near };
+                hitInfo = new RaycastHit { collider = c, point = origin + dir * near };
             }
             return hitInfo.collider != null;
         }
