@@ -56,10 +56,11 @@ namespace ObdaNia.Tests
         [Fact]
         public void ResetKey_ClearsTiltRollAndNudge()
         {
+            Do("select wood_floor", "frame");
             PlacementState.TiltSteps = 2;
             PlacementState.RollSteps = 1;
             PlacementState.NudgeUp = 0.1f;
-            Do("select wood_floor", "frame", "key Backspace down", "frame");
+            Do("key Backspace down", "frame");
             Assert.Equal(new object[] { 0, 0, 0f }, new object[] { PlacementState.TiltSteps, PlacementState.RollSteps, PlacementState.NudgeUp });
         }
 
