@@ -20,6 +20,8 @@ namespace ObdaNia
         /// </summary>
         private static readonly Dictionary<RectTransform, Vector2[]> Moved = new Dictionary<RectTransform, Vector2[]>();
         private static readonly HashSet<RectTransform> Logged = new HashSet<RectTransform>();
+        private static readonly HashSet<string> Skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static string _skipText;
         private static string _lastError;
 
         internal static void Attach(KeyHints hints)
@@ -44,15 +46,14 @@ namespace ObdaNia
         {
             try
             {
-                foreach (var rt in new List<RectTransform>(Moved.Keys))
+                foreach (var kv in Moved)
                 {
-                    var m = Moved[rt];
-                    if (rt != null && rt.anchoredPosition == m[1])
+                    if (kv.Key != null && kv.Key.anchoredPosition == kv.Value[1])
                     {
-                        rt.anchoredPosition = m[0];
+                        kv.Key.anchoredPosition = kv.Value[0];
                     }
-                    Moved.Remove(rt);
                 }
+                Moved.Clear();
                 var root = __instance.m_rootObject.GetComponent<RectTransform>();
                 var strip = Plugin.StripHeight.Value;
                 var panel = __instance.m_buildSelection;
@@ -66,12 +67,17 @@ namespace ObdaNia
                 }
                 if (Plugin.ReserveStrip.Value)
                 {
-                    var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var part in Plugin.StripSkip.Value.Split(','))
+                    // The list is parsed again only when the setting changes, as PieceFilter does.
+                    if (Plugin.StripSkip.Value != _skipText)
                     {
-                        skip.Add(part.Trim());
+                        _skipText = Plugin.StripSkip.Value;
+                        Skip.Clear();
+                        foreach (var part in _skipText.Split(','))
+                        {
+                            Skip.Add(part.Trim());
+                        }
                     }
-                    ClearStrip(root, root, panel, strip, skip);
+                    ClearStrip(root, root, panel, strip, Skip);
                 }
                 // The game shows the bar for whatever the crosshair is on; a held ghost stands there.
                 var player = Player.m_localPlayer;
