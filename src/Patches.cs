@@ -130,7 +130,7 @@ namespace ObdaNia
                 _lastName = name;
                 PlacementState.ResetNudge();
                 // every fresh ghost starts in the same mode
-                PlacementState.SetMode(4, false);
+                PlacementState.SetMode(PlacementState.RotY, false);
                 if (Plugin.ResetTiltOnPieceChange.Value)
                 {
                     PlacementState.TiltSteps = 0;
@@ -264,7 +264,7 @@ namespace ObdaNia
                     {
                         // Our own Harmony id is skipped, otherwise our transpiler would count as a
                         // conflict with itself.
-                        if (p.owner == "DallaNo.ObdaNia")
+                        if (p.owner == Plugin.PluginGuid)
                         {
                             continue;
                         }
@@ -282,14 +282,14 @@ namespace ObdaNia
                     }
                     foreach (var p in info.Prefixes)
                     {
-                        if (p.owner != "DallaNo.ObdaNia")
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             watchers.Add(p.owner + " (prefix on Player." + name + ")");
                         }
                     }
                     foreach (var p in info.Postfixes)
                     {
-                        if (p.owner != "DallaNo.ObdaNia")
+                        if (p.owner != Plugin.PluginGuid)
                         {
                             watchers.Add(p.owner + " (postfix on Player." + name + ")");
                         }

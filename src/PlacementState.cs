@@ -373,7 +373,7 @@ namespace ObdaNia
     {
         private static readonly KeyCode[] ProbeKeys = {
             KeyCode.End, KeyCode.Insert, KeyCode.Home, KeyCode.Delete, KeyCode.PageUp, KeyCode.PageDown, KeyCode.Backspace };
-        private static readonly bool[] _probeDown = new bool[7];
+        private static readonly bool[] _probeDown = new bool[ProbeKeys.Length];
         private static readonly List<Piece> Pieces = new List<Piece>();
         internal static bool Active;
         private static bool _logNextRound;
