@@ -78,7 +78,7 @@ namespace ObdaNia
             {
                 return;
             }
-            var ghost = PlayerFields.Ghost.Invoke(__instance);
+            var ghost = PlayerFields.Ghost(__instance);
             if (ghost == null || !ghost.activeInHierarchy)
             {
                 return;
@@ -121,7 +121,7 @@ namespace ObdaNia
 
         private static void Postfix(Player __instance)
         {
-            var ghost = PlayerFields.Ghost.Invoke(__instance);
+            var ghost = PlayerFields.Ghost(__instance);
             var name = ghost != null ? ghost.name : null;
             // An unchanged name keeps nudge, mode and tilt. Losing the ghost (a null name) also
             // counts as a change.
@@ -178,7 +178,7 @@ namespace ObdaNia
                     return;
                 }
                 var camera = GameCamera.instance.transform;
-                var hit = new RaycastHit();
+                RaycastHit hit;
                 // This casts up to 50 units along the camera view with the game's remove-ray mask,
                 // so it hits the same pieces removal would.
                 if (!Physics.Raycast(camera.position, camera.forward, out hit, 50f, (int)RemoveMask.GetValue(__instance)))
@@ -481,12 +481,12 @@ namespace ObdaNia
             {
                 return;
             }
-            var ghost = PlayerFields.Ghost.Invoke(player);
+            var ghost = PlayerFields.Ghost(player);
             if (ghost == null)
             {
                 return;
             }
-            var snapIndex = PlayerFields.ManualSnap.Invoke(player);
+            var snapIndex = PlayerFields.ManualSnap(player);
             // -1 means no snap point is chosen manually, and then no center is added.
             if (snapIndex == -1)
             {
@@ -770,8 +770,8 @@ namespace ObdaNia
             }
             var show = Plugin.ShowKeyHints.Value && (Plugin.EnableTilt.Value || Plugin.EnableNudge.Value);
             var showNudge = Plugin.ShowKeyHints.Value && Plugin.EnableNudge.Value;
-            ((Component)_tilt).gameObject.SetActive(show);
-            ((Component)_nudge).gameObject.SetActive(showNudge);
+            _tilt.gameObject.SetActive(show);
+            _nudge.gameObject.SetActive(showNudge);
             _tilt.text = "Mode <mspace=0.6em> Alt + Rotate</mspace>";
             _nudge.text = "Nudge <mspace=0.6em> Alt + R Stick</mspace>";
             // clone keyboard row: "Mode <modifier + wheel>"
