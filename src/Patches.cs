@@ -545,7 +545,7 @@ namespace ObdaNia
 
     internal static class SnugKeyHints
     {
-        private static TextMeshProUGUI _tilt;
+        private static TextMeshProUGUI _mode;
         private static TextMeshProUGUI _nudge;
         private static TextMeshProUGUI _rotateGp;
         private static TextMeshProUGUI _rotateKb;
@@ -592,7 +592,7 @@ namespace ObdaNia
                 Plugin.Log.LogInfo("Key hints: parent " + (group != null ? group.name : "none") + ", layout group " + laidOut +
                     ", " + lineCount + " text lines, y from " + bottomY + " to " + topY + ", line height " + step + ".");
                 _rotateGp = rotateLabel;
-                _tilt = Clone(rotateLabel, "EP_SnugTiltHint", laidOut, topY + step * 1);
+                _mode = Clone(rotateLabel, "EP_SnugTiltHint", laidOut, topY + step * 1);
                 _nudge = Clone(rotateLabel, "EP_SnugNudgeHint", laidOut, topY + step * 2);
                 CreateKeyboardRows(hints);
                 Refresh();
@@ -764,18 +764,18 @@ namespace ObdaNia
         internal static void Refresh()
         {
             // Nothing happens until Create has built the lines and the modifier key option exists.
-            if (_tilt == null || _nudge == null || Plugin.TiltModifierKey == null)
+            if (_mode == null || _nudge == null || Plugin.ModeKey == null)
             {
                 return;
             }
             var show = Plugin.ShowKeyHints.Value && (Plugin.EnableTilt.Value || Plugin.EnableNudge.Value);
             var showNudge = Plugin.ShowKeyHints.Value && Plugin.EnableNudge.Value;
-            _tilt.gameObject.SetActive(show);
+            _mode.gameObject.SetActive(show);
             _nudge.gameObject.SetActive(showNudge);
-            _tilt.text = "Mode <mspace=0.6em> Alt + Rotate</mspace>";
+            _mode.text = "Mode <mspace=0.6em> Alt + Rotate</mspace>";
             _nudge.text = "Nudge <mspace=0.6em> Alt + R Stick</mspace>";
             // clone keyboard row: "Mode <modifier + wheel>"
-            var kbModeKeys = KeyName(Plugin.TiltModifierKey.Value) + " + Scroll";
+            var kbModeKeys = KeyName(Plugin.ModeKey.Value) + " + Scroll";
             SetKeyboardRow(0, show, "Mode", kbModeKeys);
             // Refresh runs from several patches, so these calls must leave already relabelled text
             // as it is.

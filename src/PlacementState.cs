@@ -274,10 +274,10 @@ namespace ObdaNia
 
             // The mode key cycles modes when either nudge or tilt is enabled, because each one
             // adds modes to the cycle.
-            bool nudgeOn = Plugin.EnableNudge.Value || Plugin.EnableTilt.Value;
-            bool modeKey = nudgeOn && ModeKeyHeld();
+            bool modesOn = Plugin.EnableNudge.Value || Plugin.EnableTilt.Value;
+            bool modeKey = modesOn && ModeKeyHeld();
             int mode = PlacementState.Mode;
-            if (modeKey || (nudgeOn && mode != PlacementState.RotY))
+            if (modeKey || (modesOn && mode != PlacementState.RotY))
             {
                 // A small change of the rotation counter is one scroll click; it is taken back and
                 // used for the mode. Any larger advance comes from elsewhere and passes unchanged.
@@ -321,7 +321,7 @@ namespace ObdaNia
 
         private static bool ModeKeyHeld()
         {
-            if (ZInput.GetKey(Plugin.TiltModifierKey.Value, false)) return true;
+            if (ZInput.GetKey(Plugin.ModeKey.Value, false)) return true;
             return ZInput.IsGamepadActive() && ZInput.GetButton("JoyAltKeys");
         }
 

@@ -30,7 +30,7 @@ namespace ObdaNia
         internal static ConfigEntry<float> YStepDegrees;
         internal static ConfigEntry<float> TiltStepDegrees;
         internal static ConfigEntry<bool> EnableTilt;
-        internal static ConfigEntry<KeyCode> TiltModifierKey;
+        internal static ConfigEntry<KeyCode> ModeKey;
         internal static ConfigEntry<float> RollStepDegrees;
         internal static ConfigEntry<string> RotateHintLabel;
         internal static ConfigEntry<bool> ResetTiltOnPieceChange;
@@ -110,7 +110,7 @@ namespace ObdaNia
             RollStepDegrees = Config.Bind("1 - Rotation", "Roll step (degrees)", 22.5f,
                 new ConfigDescription("Degrees per scroll click in the roll (rotate Z) mode.",
                     new AcceptableValueRange<float>(1f, 90f)));
-            TiltModifierKey = Config.Bind("1 - Rotation", "Mode key", KeyCode.LeftShift,
+            ModeKey = Config.Bind("1 - Rotation", "Mode key", KeyCode.LeftShift,
                 "Hold this and scroll to cycle the mode: move left/right, move up/down, move forward/back, tilt (rotate X), spin (rotate Y), roll (rotate Z). Let go and the plain scroll wheel works the mode you stopped on. A new piece starts in spin, the vanilla way.");
             ResetTiltOnPieceChange = Config.Bind("1 - Rotation", "Reset tilt when the piece changes", true,
                 "Clears the tilt when you pick a different piece (the spin angle is kept, like vanilla).");
