@@ -77,7 +77,7 @@ namespace ObdaNia
                             Skip.Add(part.Trim());
                         }
                     }
-                    ClearStrip(root, root, panel, strip, Skip);
+                    ClearStrip(root, root, panel, strip);
                 }
                 // The game shows the bar for whatever the crosshair is on; a held ghost stands there.
                 var player = Player.m_localPlayer;
@@ -112,19 +112,19 @@ namespace ObdaNia
 
         // Looks at the children of parent: a screen-wide container is not moved itself, its
         // children are looked at instead.
-        private static void ClearStrip(RectTransform root, Transform parent, RectTransform panel, float strip, HashSet<string> skip)
+        private static void ClearStrip(RectTransform root, Transform parent, RectTransform panel, float strip)
         {
             foreach (Transform child in parent)
             {
                 var rt = child as RectTransform;
-                if (rt == null || rt == _bar || rt == panel || !child.gameObject.activeInHierarchy || skip.Contains(child.name))
+                if (rt == null || rt == _bar || rt == panel || !child.gameObject.activeInHierarchy || Skip.Contains(child.name))
                 {
                     continue;
                 }
                 var e = Edges(root, rt);
                 if (e.width >= root.rect.width - 1f)
                 {
-                    ClearStrip(root, child, panel, strip, skip);
+                    ClearStrip(root, child, panel, strip);
                     continue;
                 }
                 if (e.yMin >= strip)
