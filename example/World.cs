@@ -247,18 +247,11 @@ namespace ObdaNia.Example
         {
             path += t.name;
             var rt = (RectTransform)t;
-            Vector3 min = Corner(rt, rt.rect.xMin, rt.rect.yMin), max = Corner(rt, rt.rect.xMin + rt.rect.width, rt.rect.yMin + rt.rect.height);
+            Rect e = HudStrip.Edges((RectTransform)Hud.m_rootObject.transform, rt);
             var tm = t.GetComponent<TextMeshProUGUI>();
             Console.WriteLine(string.Format(Inv, "hud {0} {1} x {2:F1}..{3:F1} y {4:F1}..{5:F1} scale {6:F2}{7}", path,
-                t.gameObject.activeInHierarchy ? "shown" : "hidden", min.x, max.x, min.y, max.y, rt.localScale.x, tm == null ? "" : " text '" + tm.text + "'"));
+                t.gameObject.activeInHierarchy ? "shown" : "hidden", e.xMin, e.xMin + e.width, e.yMin, e.yMin + e.height, rt.localScale.x, tm == null ? "" : " text '" + tm.text + "'"));
             foreach (Transform child in t) PrintHud(child, path + "/");
-        }
-
-        // A point of the element in HUD units from the bottom left corner of the HUD.
-        private Vector3 Corner(RectTransform rt, float x, float y)
-        {
-            var root = (RectTransform)Hud.m_rootObject.transform;
-            return root.InverseTransformPoint(rt.TransformPoint(new Vector3(x, y, 0f))) - new Vector3(root.rect.xMin, root.rect.yMin, 0f);
         }
 
         public void Dispose()

@@ -140,7 +140,7 @@ namespace ObdaNia
         }
 
         // The element's box in HUD units, measured from the bottom left corner of the HUD root.
-        private static Rect Edges(RectTransform root, RectTransform rt)
+        internal static Rect Edges(RectTransform root, RectTransform rt)
         {
             var r = rt.rect;
             var min = root.InverseTransformPoint(rt.TransformPoint(new Vector3(r.xMin, r.yMin, 0f)));
